@@ -1,4 +1,5 @@
 using ESignLibrary;
+using Sign68;
 using System;
 using System.Globalization;
 using System.Linq;
