@@ -51,6 +51,9 @@ namespace Tests
 
             doc.GetElementsByTagName("inv:buyerName")[0].InnerText = "B";
             Assert.False(XmlSigner.VerifyXmlFile(doc));
+
+            var noSignedDate = Load("<invoice><invoiceData id=\"data\"><buyerName>A</buyerName></invoiceData></invoice>");
+            Assert.True(XmlSigner.VerifyXmlFile(Load(XmlSigner.Sign(noSignedDate, cert, "data", "seller"))));
         }
 
         [Fact]

@@ -115,7 +115,7 @@ namespace EinvoiceSignLib
 
             signedProperties.AppendChild(signedSignatureProperties);
 
-            var nodesignedDate = document.GetElementsByTagName("inv:signedDate")[0].InnerText;
+            var nodesignedDate = document.GetElementsByTagName("inv:signedDate")[0]?.InnerText ?? "yyyy-MM-dd";
             XmlElement signingTime = document.CreateElement("SigningTime");
 
             var timenow = DateTime.Now;
