@@ -82,15 +82,6 @@ namespace EinvoiceSignLib
             reference.AddTransform(c14n);
 
 
-            Reference propref = new Reference("#AMadeUpTimeStamp");
-            // env
-            XmlDsigEnvelopedSignatureTransform envDS = new XmlDsigEnvelopedSignatureTransform();
-            propref.AddTransform(envDS);
-            // c14n
-            XmlDsigC14NTransform c14nDS = new XmlDsigC14NTransform();
-            propref.AddTransform(c14nDS);
-
-
             signedXml.AddReference(reference);
             // Add an object to the signature with a new SignatureProperty.
             signedXml.Signature.Id = signer;
@@ -199,7 +190,6 @@ namespace EinvoiceSignLib
             SignedXml signedXml = new SignedXml(xmlDoc);
             // get the Id we need to verify
             XmlNode node = xmlDoc.SelectSingleNode("//*[@Id='seller']");
-            XmlNodeList nodeList = xmlDoc.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#");
 
             XmlElement xe = (XmlElement)node;
 
@@ -304,9 +294,8 @@ namespace EinvoiceSignLib
                     var effDate = cert.GetEffectiveDateString();
                     var chuKyDate = DateTime.Parse(effDate).Date;
 
-                    var ngayBienBan = xmldoc.GetElementsByTagName("inv:NGAY_BIEN_BAN")[0].InnerText;
-                    var biennBanDate = DateTime.Parse(ngayBienBan).Date;
-                    if (chuKyDate > biennBanDate)
+                    var bienBanDate = DateTime.Parse(nodeDate).Date;
+                    if (chuKyDate > bienBanDate)
                         return false;
                 }
             }
