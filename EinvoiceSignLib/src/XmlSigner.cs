@@ -20,7 +20,7 @@ namespace EinvoiceSignLib
             if (!cert.HasPrivateKey)
                 throw new Exception("Chứng thư không có khóa bí mật");
 
-            if (uri?.StartsWith("#") != true)
+            if (!uri.StartsWith("#"))
                 uri = "#" + uri;
 
             XmlNode nodeDLHD = xmldoc.SelectSingleNode("//DLHDon");
@@ -67,7 +67,7 @@ namespace EinvoiceSignLib
 
 
             KeyInfo keyInfo = new KeyInfo();
-            keyInfo.AddClause(new KeyInfoX509Data((X509Certificate)cert));
+            keyInfo.AddClause(new KeyInfoX509Data(cert));
 
             signedXml.KeyInfo = keyInfo;
             signedXml.SigningKey = cert.PrivateKey;
@@ -140,7 +140,7 @@ namespace EinvoiceSignLib
 
             XmlAttribute algorithAttribute = document.CreateAttribute("Algorithm");
 
-            algorithAttribute.InnerText = "http://www.w3.org/2000/09/xmldsig#sha1";
+            algorithAttribute.InnerText = SignedXml.XmlDsigSHA1Url;
 
             digestMethodNode.Attributes.Append(algorithAttribute);
 
@@ -217,7 +217,7 @@ namespace EinvoiceSignLib
                 {
                     var idTenNghiep = nodeDLHD.Attributes["Id"]?.Value;
                     if (string.IsNullOrEmpty(idTenNghiep))
-                        idTenNghiep = nodeDLHD != null ? nodeDLHD.Attributes["id"]?.Value : null;
+                        idTenNghiep = nodeDLHD.Attributes["id"]?.Value;
                     if (idTenNghiep == "data92" || idTenNghiep == "data123" || idTenNghiep == "data78")
                     {
                         var nLap = xmldoc.GetElementsByTagName("NLap")[0].InnerText;
@@ -264,7 +264,7 @@ namespace EinvoiceSignLib
                 {
                     var idTenNghiep = nodeDLHD.Attributes["Id"]?.Value;
                     if (string.IsNullOrEmpty(idTenNghiep))
-                        idTenNghiep = nodeDLHD != null ? nodeDLHD.Attributes["id"]?.Value : null;
+                        idTenNghiep = nodeDLHD.Attributes["id"]?.Value;
                     if (idTenNghiep == "data92" || idTenNghiep == "data123" || idTenNghiep == "data78")
                     {
                         var nLap = xmldoc.GetElementsByTagName("NLap")[0].InnerText;
