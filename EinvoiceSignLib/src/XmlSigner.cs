@@ -27,12 +27,12 @@ namespace EinvoiceSignLib
             XmlNode nodeTKhai = xmldoc.SelectSingleNode("//TKhai");
             XmlNode nodeDLTBao = xmldoc.SelectSingleNode("//DLTBao");
             XmlNode nodeDLBTHop = xmldoc.SelectSingleNode("//DLBTHop/TTChung/LHHoa");
-            XmlNode nodeDLBangLuong = xmldoc.SelectSingleNode("//DLBLai");
+            XmlNode nodeDLBLai = xmldoc.SelectSingleNode("//DLBLai");
             XmlNode nodeDLCTu = xmldoc.SelectSingleNode("//DLCTu");
             XmlNode nodeTCCTTNhap = xmldoc.SelectSingleNode("//DLBTHop/TTChung/TCCTTNhap");
 
             bool hasTKhaiOrDLTBao = (nodeTKhai != null || nodeDLTBao != null) || nodeDLBTHop != null;
-            bool hasDLBLai = nodeDLBangLuong != null;
+            bool hasDLBLai = nodeDLBLai != null;
             bool hasDLCTu = nodeDLCTu != null;
             bool hasTCCTTNhap = nodeTCCTTNhap != null;
 
@@ -138,11 +138,11 @@ namespace EinvoiceSignLib
 
             XmlElement digestMethodNode = document.CreateElement("DigestMethod", SignedXml.XmlDsigNamespaceUrl);
 
-            XmlAttribute algorithAttribute = document.CreateAttribute("Algorithm");
+            XmlAttribute algorithmAttribute = document.CreateAttribute("Algorithm");
 
-            algorithAttribute.InnerText = SignedXml.XmlDsigSHA1Url;
+            algorithmAttribute.InnerText = SignedXml.XmlDsigSHA1Url;
 
-            digestMethodNode.Attributes.Append(algorithAttribute);
+            digestMethodNode.Attributes.Append(algorithmAttribute);
 
 
             certDigestNode.AppendChild(digestMethodNode);
